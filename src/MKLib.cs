@@ -385,7 +385,7 @@ namespace MK_N
                                 serialPort.Write(data, 0, 2);
 
                                 i = i + 256;
-                                percentOfLoaded = (byte)((i * 100) / newMK.Length);
+                                percentOfLoaded = (byte)((Math.Min(i, newMK.Length) * 100) / newMK.Length);
                                 do
                                 {
                                     Thread.Sleep(20);
