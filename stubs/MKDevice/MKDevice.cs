@@ -47,7 +47,7 @@ namespace MKDevice
                     Answer(ReadFrame());
                 }
             }
-            catch (Exception e) when (e is IOException || e is InvalidOperationException || e is OperationCanceledException)
+            catch (Exception e) when (e is IOException || e is InvalidOperationException)
             {
             }
         }
