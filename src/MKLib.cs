@@ -217,8 +217,8 @@ namespace MK_N
             byte[] data = new byte[30];
 
             data[0] = 0xF4;     //преамбула
-            data[1] = MK_ADDR;     //адрес отправителя
-            data[2] = MK_ADDR;     // адрес получателя
+            data[1] = MK_ADDR;     //адрес получателя
+            data[2] = 2;     //длина: тип сообщения и команда
             data[3] = (byte)MsgType.COMMAND;  //тип сообщения
             data[4] = (byte)command;
 
