@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.IO;
 using System.IO.Ports;
@@ -114,7 +113,7 @@ namespace MK_N
 
 
 
-        #region Loader Upade
+        #region Loader Update
 
         static string BC_BOOT_SEQUENCE = "@&$";
 
@@ -197,7 +196,7 @@ namespace MK_N
                     }
                     tmp = tmp << 1;
                 }
-                crc = (Int16)(i ^ (crc << 8) ^ (buf[j] & 0xFF));
+                crc = (Int16)(i ^ (crc << 8) ^ buf[j]);
             }
             return crc;
         }
@@ -371,12 +370,11 @@ namespace MK_N
                                 {
                                     for (int k = 0; k < j; k++)
                                     {
-                                        buff[k] = (byte)(buff[k] ^ (byte)(key >> (8 * (k % 4))));
+                                        buff[k] = (byte)(buff[k] ^ (key >> (8 * (k % 4))));
                                     }
                                 }
 
-                                Int16 crc;
-                                crc = MKLib.CRC16(buff, j);
+                                Int16 crc = CRC16(buff, j);
 
                                 serialPort.ReadExisting();
                                 serialPort.Write(buff, 0, j);
